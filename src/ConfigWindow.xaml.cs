@@ -105,9 +105,9 @@ public partial class ConfigWindow : Window
         var stats = HanseiDatabaseManager.GetDatabaseStats();
         // A race count above zero is the only test for having data. Runner and training counts do
         // not count toward it.
-        bool hasData = stats.races > 0;
+        bool hasData = stats.Races > 0;
 
-        TxtDbStats.Text = $"現在DB: レース {stats.races:N0}件 / 出走馬 {stats.runners:N0}件 / 調教 {stats.chokyo:N0}件";
+        TxtDbStats.Text = $"現在DB: レース {stats.Races:N0}件 / 出走馬 {stats.Horses:N0}件 / 調教 {stats.Chokyo:N0}件";
 
         bool canInteract = !_isProcessing;
 
@@ -221,7 +221,7 @@ public partial class ConfigWindow : Window
 
         try
         {
-            int count = await _loader.FetchDataAsync(isTest: true, importRangeIndex: 2, token: _importCts.Token);
+            int count = await _loader.FetchDataAsync(isTestRun: true, rangeIndex: 2, isFullSetup: false, ct: _importCts.Token);
             // Test passes only when the run was not cancelled and at least one record arrived. A
             // zero count is reported as failure and leaves TestPassed unchanged.
             if (!_importCts.IsCancellationRequested && count > 0)
@@ -303,7 +303,7 @@ public partial class ConfigWindow : Window
             IniConfigService.AllImportDone = false;
             IniConfigService.Save();
 
-            int count = await _loader.FetchDataAsync(isTest: false, importRangeIndex: defaultRangeIndex, isFullImport: true, token: _importCts.Token);
+            int count = await _loader.FetchDataAsync(isTestRun: false, rangeIndex: defaultRangeIndex, isFullSetup: true, ct: _importCts.Token);
             if (!_importCts.IsCancellationRequested && count > 0)
             {
                 TxtProgressText.Text = "全件取込の最終反映中（画面とDB統計を更新しています）...";
@@ -368,7 +368,7 @@ public partial class ConfigWindow : Window
 
         try
         {
-            int count = await _loader.FetchDataAsync(isTest: false, importRangeIndex: 2, token: _importCts.Token);
+            int count = await _loader.FetchDataAsync(isTestRun: false, rangeIndex: 2, isFullSetup: false, ct: _importCts.Token);
             // Update import reports success for any count, including zero, because having no new
             // data is not treated as an error.
             if (!_importCts.IsCancellationRequested)
@@ -542,10 +542,10 @@ public partial class ConfigWindow : Window
         if (_isProcessing) return;
 
         HanseiDatabaseManager.SaveConfiguredTags(TxtPaddockTagDefs.Text, TxtChokyoTagDefs.Text);
-        // Free comments are rewritten only when their text changed, since doing so also clears the
-        // current comment selection.
+        // Free comments are rewritten only when their text changed. The file is written once by
+        // Save below.
         if (!string.Equals(TxtFreeCommentDefs.Text, _initialFreeCommentsText, StringComparison.Ordinal))
-            IniConfigService.SetFreeCommentsFromEditor(TxtFreeCommentDefs.Text, clearCurrentSelection: true);
+            IniConfigService.SetFreeCommentsFromEditor(TxtFreeCommentDefs.Text, saveImmediately: false);
         IniConfigService.HideStartup = ChkHideStartup.IsChecked == true;
         // The import range is always stored as index 2, which matches the value passed to every
         // fetch in this window.

@@ -476,7 +476,7 @@ namespace lanlaVik
             // write the default into the INI.
             if (key != "DbMigrationVersion" && !string.IsNullOrEmpty(val) && val != def)
             {
-                IniConfigService.TrySetSetting(key, val, save: true);
+                IniConfigService.TrySetSetting(key, val, saveImmediately: true);
             }
 
             return val;
@@ -508,7 +508,7 @@ namespace lanlaVik
         public static void SetSetting(string key, string val)
         {
             if (key != "DbMigrationVersion")
-                IniConfigService.TrySetSetting(key, val, save: true);
+                IniConfigService.TrySetSetting(key, val, saveImmediately: true);
 
             SetSettingToDb(key, val);
         }
@@ -555,7 +555,7 @@ namespace lanlaVik
                 chokyo = ParseTagList(GetSettingFromDb("CustomChokyoTags", ""), DefaultChokyoTags);
                 iniFileMissing = true;
             }
-            IniConfigService.SetTags(paddock, chokyo, save: false);
+            IniConfigService.SetTags(paddock, chokyo, saveImmediately: false);
 
             if (string.IsNullOrEmpty(IniConfigService.LastTimestampRace))
             {
@@ -609,7 +609,7 @@ namespace lanlaVik
                                     // placeholders do not make the INI count as filled.
                                     if (string.IsNullOrWhiteSpace(tags) && string.IsNullOrWhiteSpace(memo))
                                         continue;
-                                    IniConfigService.SetHorseMemo(raceKey, ketto, tags, memo, save: false);
+                                    IniConfigService.SetHorseMemo(raceKey, ketto, tags, memo, saveImmediately: false);
                                     iniFileMissing = true;
                                 }
                             }
@@ -640,7 +640,7 @@ namespace lanlaVik
                         string iniNote = IniConfigService.GetCategoryNote(cat);
                         if (!string.IsNullOrWhiteSpace(dbNote) && string.IsNullOrWhiteSpace(iniNote))
                         {
-                            IniConfigService.SetCategoryNote(cat, dbNote, save: false);
+                            IniConfigService.SetCategoryNote(cat, dbNote, saveImmediately: false);
                             iniFileMissing = true;
                         }
                         else if (string.IsNullOrWhiteSpace(dbNote) && !string.IsNullOrWhiteSpace(iniNote))
@@ -706,7 +706,7 @@ namespace lanlaVik
         {
             var paddock = ParseTagList(paddockRaw, DefaultPaddockTags);
             var chokyo = ParseTagList(chokyoRaw, DefaultChokyoTags);
-            IniConfigService.SetTags(paddock, chokyo, save: true);
+            IniConfigService.SetTags(paddock, chokyo, saveImmediately: true);
 
             SetSettingToDb("CustomPaddockTags", string.Join("\n", paddock));
             SetSettingToDb("CustomChokyoTags", string.Join("\n", chokyo));
@@ -1160,7 +1160,7 @@ namespace lanlaVik
                 UpsertCategoryNoteDbOnly(conn, categoryKey, normalized, now);
             }
 
-            IniConfigService.SetCategoryNote(categoryKey, normalized, save: true);
+            IniConfigService.SetCategoryNote(categoryKey, normalized, saveImmediately: true);
             return now;
         }
 
@@ -1220,7 +1220,7 @@ namespace lanlaVik
                     cmd.Parameters.AddWithValue("@UpdatedAt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                     cmd.ExecuteNonQuery();
 
-                    IniConfigService.SetHorseMemo(raceKey, kettoNum, tags, memo, save: true);
+                    IniConfigService.SetHorseMemo(raceKey, kettoNum, tags, memo, saveImmediately: true);
                 }
             }
         }

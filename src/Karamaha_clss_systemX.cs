@@ -114,13 +114,13 @@ namespace lanlaVik
         public string OddsWeight { get { return (OddsValue > 0 && OddsValue <= 9.9) ? "Bold" : "Normal"; } }
 
         // 🌟 着順・人気・オッズの桁揃え
-        public static string FormatPaddedRank(int rank, string emptyFallback) { return rank <= 0 ? emptyFallback : rank.ToString().PadLeft(2, ' ') + "着"; }
-        public static string FormatPaddedNinki(int ninki, string emptyFallback) { return ninki <= 0 ? emptyFallback : ninki.ToString().PadLeft(2, ' ') + "人"; }
+        public static string FormatPaddedRank(int rank, string emptyFallback = "-") { return rank <= 0 ? emptyFallback : rank.ToString().PadLeft(2, ' ') + "着"; }
+        public static string FormatPaddedNinki(int ninki, string emptyFallback = "-") { return ninki <= 0 ? emptyFallback : ninki.ToString().PadLeft(2, ' ') + "人"; }
         /// <summary>
         /// Odds are right-padded to five characters, so "123.4" fills the field and "3.5" becomes "
         /// 3.5". NaN also takes the fallback because the test is written as not-greater-than-zero.
         /// </summary>
-        public static string FormatOddsText(double odds, string emptyFallback) { return !(odds > 0) ? emptyFallback : odds.ToString("F1").PadLeft(5, ' '); }
+        public static string FormatOddsText(double odds, string emptyFallback = "-") { return !(odds > 0) ? emptyFallback : odds.ToString("F1").PadLeft(5, ' '); }
 
         /// <summary>
         /// Only the workout fields are copied. RaceInfo, the raw laps and IsFastest keep their

@@ -267,7 +267,7 @@ namespace lanlaVik
             LoadRaceGrid(restoreLastRaceKey: true);
             
             // Perform background self-update check
-            await AutoUpdateService.CheckForUpdatesAsync(manualCheck: false);
+            await AutoUpdateService.CheckForUpdatesAsync(isManual: false);
 
             // IsLoaded is checked after the await because the window may have closed during the
             // update check.
@@ -2441,7 +2441,7 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
 
             try
             {
-                int count = await _dataLoader.FetchDataAsync(useTestData: false);
+                int count = await _dataLoader.FetchDataAsync();
                 LoadRaceGrid();
                 MessageBox.Show($"JRA-VAN (SLOP/WOOD/RACE) の差分取り込みが完了しました！\n更新レコード数: {count:N0} 件\nレース内パフォーマンス偏差値の再計算を完了しました。",
                     "データ更新完了", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -2547,7 +2547,7 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
 
         private void BtnCheckUpdate_Click(object sender, RoutedEventArgs e)
         {
-            AutoUpdateService.CheckForUpdates(manualCheck: true);
+            AutoUpdateService.CheckForUpdates(isManual: true);
         }
 
         private void BtnCloseApp_Click(object sender, RoutedEventArgs e)
