@@ -371,6 +371,16 @@ namespace lanlaVik
                                     bool usedFallback;
 
                                     int recordsProcessed = ProcessDataspec(jvLink, currentStep, totalSteps, spec, curRange, startFrom, 4, isTestRun, isFullSetup, ct, out lastFileTimestamp, out usedFallback);
+                                    totalProcessed += recordsProcessed;
+
+                                    // The timestamp is saved after each range, so the last range
+                                    // processed decides where the next incremental run starts. A
+                                    // cancelled run saves nothing for the step in progress.
+                                    if (!ct.IsCancellationRequested && !string.IsNullOrEmpty(lastFileTimestamp))
+                                    {
+                                        HanseiDatabaseManager.SetSetting($"LastTimestamp_{spec}", lastFileTimestamp);
+                                    }
+
                                     // If option 4 is refused, this data type has already been read
                                     // with option 1 from the start of the range. The remaining
                                     // types are then read once with option 1 from startFrom, and
@@ -395,15 +405,6 @@ namespace lanlaVik
                                         }
                                         earlyExit = true;
                                         break;
-                                    }
-                                    totalProcessed += recordsProcessed;
-
-                                    // The timestamp is saved after each range, so the last range
-                                    // processed decides where the next incremental run starts. A
-                                    // cancelled run saves nothing for the step in progress.
-                                    if (!ct.IsCancellationRequested && !string.IsNullOrEmpty(lastFileTimestamp))
-                                    {
-                                        HanseiDatabaseManager.SetSetting($"LastTimestamp_{spec}", lastFileTimestamp);
                                     }
                                 }
 

@@ -194,8 +194,8 @@ namespace lanlaVik
             {
                 if (line.Length < 58) return null;
                 var span = line.AsSpan();
-                // Any value other than '1', including blank, falls through to the second course.
-                courseDetail = span[11] == '1' ? "美浦坂路" : "栗東坂路";
+                // Any value other than '0', including blank, falls through to the second course.
+                courseDetail = span[11] == '0' ? "美浦坂路" : "栗東坂路";
                 chokyoDate = $"{span.Slice(12, 4)}-{span.Slice(16, 2)}-{span.Slice(18, 2)}";
                 ketto = span.Slice(24, 10).Trim().ToString();
                 f4 = ParseTenthsSpan(span.Slice(34, 4));
@@ -210,7 +210,7 @@ namespace lanlaVik
             {
                 byte[] b = Sjis.GetBytes(line);
                 if (b.Length < 58) return null;
-                courseDetail = MidBytes(b, 11, 1) == "1" ? "美浦坂路" : "栗東坂路";
+                courseDetail = MidBytes(b, 11, 1) == "0" ? "美浦坂路" : "栗東坂路";
                 chokyoDate = $"{MidBytes(b, 12, 4)}-{MidBytes(b, 16, 2)}-{MidBytes(b, 18, 2)}";
                 ketto = MidBytes(b, 24, 10);
                 f4 = ParseDouble(MidBytes(b, 34, 4)) / 10.0;
@@ -273,7 +273,7 @@ namespace lanlaVik
                 // differs.
                 if (line.Length < 103) return null;
                 var span = line.AsSpan();
-                courseDetail = span[11] == '1' ? "美浦W" : "栗東CW";
+                courseDetail = span[11] == '0' ? "美浦W" : "栗東CW";
                 chokyoDate = $"{span.Slice(12, 4)}-{span.Slice(16, 2)}-{span.Slice(18, 2)}";
                 ketto = span.Slice(24, 10).Trim().ToString();
                 f4 = ParseTenthsSpan(span.Slice(79, 4));
@@ -288,7 +288,7 @@ namespace lanlaVik
             {
                 byte[] b = Sjis.GetBytes(line);
                 if (b.Length < 103) return null;
-                var trainer = MidBytes(b, 11, 1) == "1" ? "美浦" : "栗東";
+                var trainer = MidBytes(b, 11, 1) == "0" ? "美浦" : "栗東";
                 courseDetail = trainer == "美浦" ? "美浦W" : "栗東CW";
                 chokyoDate = $"{MidBytes(b, 12, 4)}-{MidBytes(b, 16, 2)}-{MidBytes(b, 18, 2)}";
                 ketto = MidBytes(b, 24, 10);

@@ -146,7 +146,7 @@ namespace lanlaVik
                 string section = "";
                 foreach (string raw in File.ReadAllLines(IniPath, Encoding.UTF8))
                 {
-                    string line = raw.Trim();
+                    string line = raw.TrimStart();
                     if (string.IsNullOrEmpty(line) || line.StartsWith(";") || line.StartsWith("#")) continue;
 
                     // セクション行

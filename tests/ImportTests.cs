@@ -54,10 +54,10 @@ namespace lanlaVik.Tests
             WriteJvFile("RACE", "RA20200105.jvd", newest,
                 Records.Ra(d + "06040801", "スキップ特別", "1200", "23", "0", "1"));
             WriteJvFile("SLOP", "HC" + d + ".jvd", newest,
-                Records.Hc('1', raceDay.AddDays(-3).ToString("yyyyMMdd"), "2021100001", "0528   0384   0250   122"),
-                Records.Hc('0', early, "2021100002", "0520   0380   0250   120"));
+                Records.Hc('0', raceDay.AddDays(-3).ToString("yyyyMMdd"), "2021100001", "0528   0384   0250   122"),
+                Records.Hc('1', early, "2021100002", "0520   0380   0250   120"));
             WriteJvFile("WOOD", "WC" + d + ".jvd", newest,
-                Records.Wc('0', raceDay.AddDays(-4).ToString("yyyyMMdd"), "2021100002", "054013504051320273135138"));
+                Records.Wc('1', raceDay.AddDays(-4).ToString("yyyyMMdd"), "2021100002", "054013504051320273135138"));
 
             // FetchDataAsync の差分取込と同じく option 1、開始時刻とその yyyyMMdd をフィルタに渡す
             string fromTimestamp = DateTime.Today.AddDays(-14).ToString("yyyyMMdd000000");

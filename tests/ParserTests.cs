@@ -32,7 +32,7 @@ namespace lanlaVik.Tests
             Assert.Null(JvDataParser.ParseSe(Records.Build(349, (0, "SE"))));
             Assert.Null(JvDataParser.ParseHc(Records.Build(57, (0, "HC"))));
             Assert.Null(JvDataParser.ParseWc(Records.Build(102, (0, "WC"))));
-            Assert.Null(JvDataParser.ParseHc(Records.Wc('0', "20261126", "2021100001", "054013504051320273135138")));
+            Assert.Null(JvDataParser.ParseHc(Records.Wc('1', "20261126", "2021100001", "054013504051320273135138")));
             Assert.Null(JvDataParser.ParseRace(""));
         }
 
@@ -40,14 +40,14 @@ namespace lanlaVik.Tests
         public void Gallops_GiveTheSameRecordOnAsciiAndShiftJisPaths()
         {
             // 区間ラップが空なら累計タイムの差から求める
-            string hc = Records.Hc('1', "20261126", "2021100001", "0528   0384   0250   122");
+            string hc = Records.Hc('0', "20261126", "2021100001", "0528   0384   0250   122");
             var slope = JvDataParser.ParseHc(hc)!;
             Assert.Equal(("坂路", "美浦坂路", "2026-11-26", "2021100001", 52.8, 38.4, 25.0, 12.2), (slope.CourseType, slope.CourseDetail, slope.ChokyoDate, slope.KettoNum, slope.F4, slope.F3, slope.F2, slope.F1));
             Assert.Equal((14.4, 13.4, 12.8, "一杯", 1), (slope.Lap4_3, slope.Lap3_2, slope.Lap2_1, slope.Intensity, slope.IsAccelerating));
             // 末尾に全角文字があると Shift_JIS のバイト位置で読む
             Assert.Equivalent(slope, JvDataParser.ParseHc(hc + "　"), strict: true);
 
-            string wc = Records.Wc('0', "20261125", "2021100002", "054013504051320273135138");
+            string wc = Records.Wc('1', "20261125", "2021100002", "054013504051320273135138");
             var wood = JvDataParser.ParseWc(wc)!;
             Assert.Equal(("ウッド", "栗東CW", "2026-11-25", 54.0, 40.5, 27.3, 13.8), (wood.CourseType, wood.CourseDetail, wood.ChokyoDate, wood.F4, wood.F3, wood.F2, wood.F1));
             Assert.Equal((13.5, 13.2, 13.5, "強め", -1), (wood.Lap4_3, wood.Lap3_2, wood.Lap2_1, wood.Intensity, wood.IsAccelerating));

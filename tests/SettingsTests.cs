@@ -99,11 +99,13 @@ namespace lanlaVik.Tests
         public void IniFile_RoundTripsEscapedText_AndMissingFileGivesDefaults()
         {
             IniConfigService.SetHorseMemo("2026112905040811", "2021100001", "トモ◎\tC:\\tags", "1行目\r\n2行目\\n\t末尾");
+            IniConfigService.SetHorseMemo("2026112905040811", "2021100002", "トモ張り◎", "");
             IniConfigService.SetCategoryNote("GEKISO", "先行\\n有利\n外差し\t不発");
             IniConfigService.RecordFreeComment("\\で始まる");
             IniConfigService.Load();
 
             Assert.Equal(("トモ◎\tC:\\tags", "1行目\n2行目\\n\t末尾"), IniConfigService.GetHorseMemo("2026112905040811", "2021100001"));
+            Assert.Equal(("トモ張り◎", ""), IniConfigService.GetHorseMemo("2026112905040811", "2021100002"));
             Assert.Equal("先行\\n有利\n外差し\t不発", IniConfigService.GetCategoryNote("GEKISO"));
             Assert.Contains("\\で始まる", IniConfigService.GetFreeCommentsSnapshot());
 
