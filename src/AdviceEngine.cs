@@ -156,7 +156,7 @@ namespace lanlaVik
                 // 2. 終い加速ラップ
                 if (curChokyo != null)
                 {
-                    bool isDirtLThan = curChokyo.F1 <= 11.5;
+                    bool isDirtLThan = curChokyo.F1 > 0 && curChokyo.F1 <= 11.5;
                     if (isDirtLThan)
                     {
                         sb.AppendLine($"・ラスト1F 【{curChokyo.F1:F1}秒】 の極限加速時計。直線のキレ味が調教段階で保証されていました。");

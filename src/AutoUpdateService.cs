@@ -95,6 +95,8 @@ namespace lanlaVik
                         "バージョンアップ確認");
 
                     if (res != MessageBoxResult.Yes) return;
+                    // 更新を承認した後の失敗は自動確認でも知らせる
+                    isManual = true;
 
                     string releaseDir = "R:\\MyTools\\lanlaVik\\publish";
 

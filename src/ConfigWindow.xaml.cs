@@ -206,8 +206,9 @@ public partial class ConfigWindow : Window
         if (_isProcessing) return;
 
         // The registration check runs before _isProcessing is set. A failed check returns early
-        // and leaves the UI untouched.
-        if (!await CheckJvLinkReadyAsync()) return;
+        // and leaves the UI untouched, and so does a second click whose check ends after the
+        // first import has started.
+        if (!await CheckJvLinkReadyAsync() || _isProcessing) return;
 
         _isProcessing = true;
         PbImportProgress.Value = 0;
@@ -280,7 +281,7 @@ public partial class ConfigWindow : Window
             "全件取込の確認", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
 
-        if (!await CheckJvLinkReadyAsync()) return;
+        if (!await CheckJvLinkReadyAsync() || _isProcessing) return;
 
         _isProcessing = true;
         PbImportProgress.Value = 0;
@@ -296,8 +297,10 @@ public partial class ConfigWindow : Window
         {
             // Existing import data is cleared first, and AllImportDone is saved as false before
             // fetching. If the fetch then fails or is stopped, the stored state never claims a
-            // finished full import over partial data.
+            // finished full import over partial data, and the parent is told the data was cleared.
             await Task.Run(() => HanseiDatabaseManager.ClearImportData());
+            DataUpdated = true;
+            OnDataUpdated?.Invoke();
 
             IniConfigService.ImportRangeIndex = defaultRangeIndex;
             IniConfigService.AllImportDone = false;
@@ -354,7 +357,7 @@ public partial class ConfigWindow : Window
     {
         if (_isProcessing) return;
 
-        if (!await CheckJvLinkReadyAsync()) return;
+        if (!await CheckJvLinkReadyAsync() || _isProcessing) return;
 
         _isProcessing = true;
         PbImportProgress.Value = 0;

@@ -84,13 +84,15 @@ namespace lanlaVik
             // The training-video key is the race date followed by the horse's ketto code, e.g.
             // "20241018" + "2021105315" gives "202410182021105315".
             string chokyoKey = RaceDate() + _goodKetto;
-            // Kind "11" is tried first and "12" only when it returns non-zero; the second result
-            // is not checked, so a double failure shows nothing.
+            // Kind "11" is tried first and "12" only when it returns non-zero; when both fail,
+            // the second code is shown.
             int result = await _jvMovie.PlayChokyoMovieAsync("11", chokyoKey);
             if (result != 0)
             {
                 result = await _jvMovie.PlayChokyoMovieAsync("12", chokyoKey);
             }
+            if (result != 0)
+                MessageBox.Show($"調教映像を再生できませんでした (code={result})", "確認", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         private void BtnBadPaddock_Click(object sender, RoutedEventArgs e)
@@ -107,6 +109,8 @@ namespace lanlaVik
             {
                 result = await _jvMovie.PlayChokyoMovieAsync("12", chokyoKey);
             }
+            if (result != 0)
+                MessageBox.Show($"調教映像を再生できませんでした (code={result})", "確認", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e)

@@ -1662,8 +1662,8 @@ namespace lanlaVik
                         TimeStr = CASE 
                             WHEN u.TIME > 0 THEN 
                                 CAST(CAST(u.TIME / 60 AS INT) AS TEXT) || ':' || 
-                                CASE WHEN (u.TIME % 60) < 10 THEN '0' ELSE '' END || 
-                                PRINTF('%.1f', u.TIME % 60)
+                                CASE WHEN (u.TIME - CAST(u.TIME / 60 AS INT) * 60) < 10 THEN '0' ELSE '' END || 
+                                PRINTF('%.1f', u.TIME - CAST(u.TIME / 60 AS INT) * 60)
                             ELSE '-' 
                         END,
                         Kohan3F = u.KOHAN_3F,

@@ -458,7 +458,7 @@ namespace lanlaVik
                                 totalProcessed += recordsProcessed;
 
                                 // Stored only when reading was not cancelled, was not a test run
-                                // and JVOpen returned a timestamp.
+                                // and a timestamp came back (none after a broken-off read).
                                 if (!ct.IsCancellationRequested && !isTestRun && !string.IsNullOrEmpty(lastFileTimestamp))
                                 {
                                     HanseiDatabaseManager.SetSetting(settingKey, lastFileTimestamp);
@@ -538,6 +538,7 @@ namespace lanlaVik
             out bool usedFallback)
         {
             int parsedRecords = 0;
+            int committedRecords = 0;
             lastFileTimestamp = "";
             usedFallback = false;
 
@@ -617,10 +618,11 @@ namespace lanlaVik
                 if (!isTestRun) Report($"ℹ️ {topLabel} JVOpen戻り値: {retCode} (読込対象: {totalFilesToRead}件, ダウンロード: {downloadCount}件)");
 
                 // Any non-zero result, including positive ones, is treated as "nothing to read".
-                // JVOpen is not closed here.
+                // JV-Link is closed here, so the next data type can be opened.
                 if (retCode != 0)
                 {
                     if (!isTestRun) Report($"ℹ️ {topLabel} 戻り値: {retCode} (更新対象なし)");
+                    try { jvLink.GetType().InvokeMember("JVClose", System.Reflection.BindingFlags.InvokeMethod, null, jvLink, null); } catch { }
                     return 0;
                 }
 
@@ -890,6 +892,7 @@ namespace lanlaVik
                                         if (isTestRun || (procCount - lastFlushCount) >= 20000)
                                         {
                                             tx.Commit();
+                                            committedRecords = parsedRecords;
                                             tx.Dispose();
                                             tx = conn.BeginTransaction();
                                             SyncTransactions(tx);
@@ -924,13 +927,17 @@ namespace lanlaVik
                                         }
                                         catch { }
                                         if (readErrorCount > 50)
+                                        {
+                                            lastFileTimestamp = ""; // 読み残しがあるため次回開始TSは保存させない
                                             break; // 50件超は安全に中断
+                                        }
                                         continue;
                                     }
 
                                     if (res < 0)
                                     {
                                         Report($"⚠️ JVRead エラー {res} で {topLabel} の読込を終了します");
+                                        lastFileTimestamp = "";
                                         break;
                                     }
 
@@ -1112,6 +1119,7 @@ namespace lanlaVik
                                             if ((procCount - lastFlushCount) >= 20000)
                                             {
                                                 tx.Commit();
+                                                committedRecords = parsedRecords;
                                                 tx.Dispose();
                                                 tx = conn.BeginTransaction();
                                                 SyncTransactions(tx);
@@ -1134,6 +1142,7 @@ namespace lanlaVik
                                 } // end while
 
                                 tx.Commit();
+                                committedRecords = parsedRecords;
                                 tx.Dispose();
 
                                 using (var cmdNormal = conn.CreateCommand())
@@ -1155,10 +1164,12 @@ namespace lanlaVik
             }
             catch (Exception ex)
             {
-                // The full exception text is logged. parsedRecords still counts records from
-                // flushes that were already committed.
+                // The full exception text is logged. Only records from flushes that were already
+                // committed are counted, and no next start point is returned for a broken read.
                 Report($"❌ {dataspec} 処理例外: {ex}");
                 try { jvLink.GetType().InvokeMember("JVClose", System.Reflection.BindingFlags.InvokeMethod, null, jvLink, null); } catch { }
+                parsedRecords = committedRecords;
+                lastFileTimestamp = "";
             }
 
             return parsedRecords;

@@ -157,8 +157,8 @@ namespace lanlaVik
         private static double ParseTenthsSpan(ReadOnlySpan<char> span)
         {
             // Any non-digit, including a sign or decimal point, gives 0, matching the empty-field
-            // result of ParseDouble.
-            span = span.Trim();
+            // result of ParseDouble. Padding is trimmed as MidBytes does, NULs included.
+            span = span.Trim(" \0");
             if (span.IsEmpty) return 0;
             int n = 0;
             for (int i = 0; i < span.Length; i++)
@@ -197,7 +197,7 @@ namespace lanlaVik
                 // Any value other than '0', including blank, falls through to the second course.
                 courseDetail = span[11] == '0' ? "美浦坂路" : "栗東坂路";
                 chokyoDate = $"{span.Slice(12, 4)}-{span.Slice(16, 2)}-{span.Slice(18, 2)}";
-                ketto = span.Slice(24, 10).Trim().ToString();
+                ketto = span.Slice(24, 10).Trim(" \0").ToString();
                 f4 = ParseTenthsSpan(span.Slice(34, 4));
                 rawLap4_3 = ParseTenthsSpan(span.Slice(38, 3));
                 f3 = ParseTenthsSpan(span.Slice(41, 4));
@@ -275,7 +275,7 @@ namespace lanlaVik
                 var span = line.AsSpan();
                 courseDetail = span[11] == '0' ? "美浦W" : "栗東CW";
                 chokyoDate = $"{span.Slice(12, 4)}-{span.Slice(16, 2)}-{span.Slice(18, 2)}";
-                ketto = span.Slice(24, 10).Trim().ToString();
+                ketto = span.Slice(24, 10).Trim(" \0").ToString();
                 f4 = ParseTenthsSpan(span.Slice(79, 4));
                 rawLap4_3 = ParseTenthsSpan(span.Slice(83, 3));
                 f3 = ParseTenthsSpan(span.Slice(86, 4));

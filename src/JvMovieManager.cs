@@ -333,8 +333,8 @@ namespace lanlaVik
             // _workQueue.Add. Only the cache hit in FetchChokyoMovieEntriesAsync avoids this.
             _workQueue.CompleteAdding();
             // The join waits at most 1 second, so a long queued call can still be running on the
-            // background thread after Dispose returns.
-            try { _workerThread.Join(1000); } catch { }
+            // background thread after Dispose returns. The event it waits on is then left undisposed.
+            try { if (!_workerThread.Join(1000)) return; } catch { }
             _initEvent.Dispose();
         }
     }

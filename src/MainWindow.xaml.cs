@@ -839,7 +839,7 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                                 {
                                     string rk = rReader.GetString(0);
                                     int rNum = rReader.GetInt32(1);
-                                    string rName = CleanRaceName(rReader.GetString(2));
+                                    string rName = CleanRaceName(rReader.IsDBNull(2) ? "" : rReader.GetString(2));
 
                                     _allRaceKeys.Add(rk);
 
@@ -1598,11 +1598,12 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
             var currentRow = PastRaceChokyoRow.FromChokyoRow(curMainChokyo);
             currentRow.IsCurrentRace = true;
             var sourceRows = DgRaceHorses.ItemsSource as IEnumerable<RaceHorseRow>;
-            // The race counts as run if any row has a position, time or corner text. Only then
-            // does the current row get a race key, which enables its video button.
+            // The race counts as run if any row has a position, time or corner text (the "-" that
+            // loading gives a missing corner does not count). Only then does the current row get a
+            // race key, which enables its video button.
             bool isRaceFinished = sourceRows != null
-                ? sourceRows.Any(r => r.KakuteiChakujun > 0 || r.TimeSec > 0 || !string.IsNullOrEmpty(r.CornerPass))
-                : h.KakuteiChakujun > 0 || h.TimeSec > 0 || !string.IsNullOrEmpty(h.CornerPass);
+                ? sourceRows.Any(r => r.KakuteiChakujun > 0 || r.TimeSec > 0 || (!string.IsNullOrEmpty(r.CornerPass) && r.CornerPass != "-"))
+                : h.KakuteiChakujun > 0 || h.TimeSec > 0 || (!string.IsNullOrEmpty(h.CornerPass) && h.CornerPass != "-");
             currentRow.PastRaceKey = isRaceFinished ? _selectedRaceKey ?? "" : "";
 
             string dateStr = "";
@@ -2244,8 +2245,8 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
         {
             if (_allRaceKeys.Count == 0) return;
             // A step of 12 moves by one 12-race venue row. Example: with 24 keys, index 3 moves up
-            // to (3 − 12 + 24) % 24 = 15.
-            _currentRaceIndex = (_currentRaceIndex - 12 + _allRaceKeys.Count) % _allRaceKeys.Count;
+            // to ((3 − 12) % 24 + 24) % 24 = 15; fewer than 12 keys or index −1 still wrap.
+            _currentRaceIndex = ((_currentRaceIndex - 12) % _allRaceKeys.Count + _allRaceKeys.Count) % _allRaceKeys.Count;
             SelectRace(_allRaceKeys[_currentRaceIndex]);
         }
 

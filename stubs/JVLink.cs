@@ -22,6 +22,7 @@ namespace JVDTLab
         private int _fileIndex;
         private string[]? _records;
         private int _recordIndex;
+        private bool _isOpen;
 
         public JVLink(string rootDir)
         {
@@ -43,10 +44,12 @@ namespace JVDTLab
         /// <summary>
         /// fromtime（"yyyyMMddHHmmss" または "from-to"）の開始時刻以降に作られたファイルを選ぶ。
         /// レコード内の日付ではなくファイルの作成（書込）時刻で選ぶ。
+        /// 該当ファイルが無ければ -1。どちらも JVClose するまで次の JVOpen は -202 で失敗する。
         /// </summary>
         public int JVOpen(string dataspec, string fromtime, int option, ref int readcount, ref int downloadcount, ref string lastfiletimestamp)
         {
-            JVClose();
+            if (_isOpen) return -202;
+            _isOpen = true;
             DateTime from = DateTime.ParseExact(fromtime.Split('-')[0].PadRight(14, '0').Substring(0, 14),
                 "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
             string dir = Path.Combine(_rootDir, dataspec);
@@ -61,7 +64,7 @@ namespace JVDTLab
             readcount = _files.Count;
             downloadcount = 0;
             lastfiletimestamp = _files.Count > 0 ? File.GetLastWriteTime(_files[^1]).ToString("yyyyMMddHHmmss") : "";
-            return 0;
+            return _files.Count > 0 ? 0 : -1;
         }
 
         /// <summary>ダウンロード済みファイル数。代替は全ファイルが手元にあるので何も落とさない。</summary>
@@ -72,6 +75,7 @@ namespace JVDTLab
 
         /// <summary>
         /// 次のレコードとそのバイト長を返す。ファイルの終わりで -1、最後のファイルの後は 0。
+        /// 中身の無い（壊れた）ファイルは -402 を返して次のファイルへ進む。
         /// </summary>
         public int JVRead(ref string buff, ref int size, ref string filename)
         {
@@ -79,6 +83,12 @@ namespace JVDTLab
 
             _records ??= File.ReadAllLines(_files[_fileIndex], Sjis);
             filename = Path.GetFileName(_files[_fileIndex]);
+            if (_records.Length == 0)
+            {
+                _fileIndex++;
+                _records = null;
+                return -402;
+            }
             if (_recordIndex < _records.Length)
             {
                 buff = _records[_recordIndex++];
@@ -99,6 +109,7 @@ namespace JVDTLab
 
         public int JVClose()
         {
+            _isOpen = false;
             _files = new List<string>();
             _fileIndex = 0;
             _records = null;

@@ -32,5 +32,16 @@ namespace lanlaVik.Tests
             Assert.Contains(tag, advice.SuggestedTags);
             Assert.False(string.IsNullOrWhiteSpace(advice.Body));
         }
+
+        [Fact]
+        public void GenerateAdvice_MissingLastFurlong_IsNotPraisedAsAcceleration()
+        {
+            // ラスト1F 未計測は 0 のまま渡される
+            var cur = new ChokyoSummary { Course = "栗東CW", F4 = 53.0, Intensity = "強め" };
+
+            var advice = AdviceEngine.GenerateAdvice("テスト馬", 1, 65.0, 1, 480, 0, cur, null);
+
+            Assert.DoesNotContain("終い鋭加速ラップ◎", advice.SuggestedTags);
+        }
     }
 }

@@ -200,6 +200,8 @@ namespace lanlaVik.Tests
                     return (r.GetString(0), r.GetInt32(1), r.GetDouble(2), r.GetInt32(3), r.GetDouble(4), r.GetDouble(5), r.GetString(6), r.GetString(7), r.GetDouble(8), r.GetDouble(9));
                 }).ToList();
                 Assert.Equal(("2021100001", 2, 4.5, 3, 94.5, 34.1, "3-3-2", "武 豊", 57.0, 486.0), rows[0]);
+                // 秒の小数も表示タイムに残る
+                Assert.Equal("1:34.5", TestEnv.Scalar("SELECT TimeStr FROM RaceHorses WHERE KettoNum = '2021100001'"));
                 Assert.Equal(("2021100002", 2, 0.0, 2, 95.0, 0.0, "2-2", "", 57.0, 480.0), rows[1]);
                 Assert.Equal(("2021100003", 0, 0.0, 0, 0.0, 0.0, "", "", 57.0, 480.0), rows[2]);
                 Assert.Equal("重", TestEnv.Scalar("SELECT BabaJotai FROM Races"));

@@ -32,6 +32,15 @@ namespace lanlaVik.Tests
             File.SetLastWriteTime(path, writeTime);
         }
 
+        private static (int Count, string Timestamp) Process(JVDTLab.JVLink jvLink, int specNo, int totalSpecs, string spec, string fromTimestamp)
+        {
+            MethodInfo process = typeof(JvDataLoader).GetMethod("ProcessDataspec", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            object?[] args = { jvLink, specNo, totalSpecs, spec, fromTimestamp, fromTimestamp.Substring(0, 8), 1, false, false, CancellationToken.None, null, null };
+            int count = (int)process.Invoke(new JvDataLoader(), args)!;
+            Assert.False((bool)args[11]!);
+            return (count, (string)args[10]!);
+        }
+
         [Fact]
         public void IncrementalImport_ReadsRecordsThroughJvLink_AndScoresRaces()
         {
@@ -59,22 +68,20 @@ namespace lanlaVik.Tests
             WriteJvFile("WOOD", "WC" + d + ".jvd", newest,
                 Records.Wc('1', raceDay.AddDays(-4).ToString("yyyyMMdd"), "2021100002", "054013504051320273135138"));
 
-            // FetchDataAsync の差分取込と同じく option 1、開始時刻とその yyyyMMdd をフィルタに渡す
+            // FetchDataAsync の差分取込と同じく 1 つの JV-Link で種別を順に開き、option 1、
+            // 開始時刻とその yyyyMMdd をフィルタに渡す。該当データなし (-1) の種別の後も次の種別を開ける
             string fromTimestamp = DateTime.Today.AddDays(-14).ToString("yyyyMMdd000000");
-            var loader = new JvDataLoader();
-            MethodInfo process = typeof(JvDataLoader).GetMethod("ProcessDataspec", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            var jvLink = new JVDTLab.JVLink(_jvDir);
             var counts = new Dictionary<string, int>();
             var stamps = new Dictionary<string, string>();
-            string[] specs = { "RACE", "SLOP", "WOOD" };
+            string[] specs = { "DIFN", "RACE", "SLOP", "WOOD" };
             for (int i = 0; i < specs.Length; i++)
             {
-                object?[] args = { new JVDTLab.JVLink(_jvDir), i + 1, specs.Length, specs[i], fromTimestamp, fromTimestamp.Substring(0, 8), 1, false, false, CancellationToken.None, null, null };
-                counts[specs[i]] = (int)process.Invoke(loader, args)!;
-                stamps[specs[i]] = (string)args[10]!;
-                Assert.False((bool)args[11]!);
+                (counts[specs[i]], stamps[specs[i]]) = Process(jvLink, i + 1, specs.Length, specs[i], fromTimestamp);
             }
             HanseiDatabaseManager.CalculateRaceDevScores();
 
+            Assert.Equal(0, counts["DIFN"]);
             Assert.Equal(6, counts["RACE"]);
             Assert.Equal(1, counts["SLOP"]);
             Assert.Equal(1, counts["WOOD"]);
@@ -126,6 +133,22 @@ namespace lanlaVik.Tests
                 ("2021100001", "美浦坂路", 14.4, 13.4, 12.8, "一杯", 1),
                 ("2021100002", "栗東CW", 13.5, 13.2, 13.5, "強め", -1),
             }, gallops);
+        }
+
+        [Fact]
+        public void ReadStoppedByTooManyBrokenFiles_GivesNoNextStartTimestamp()
+        {
+            DateTime day = DateTime.Today.AddDays(-1);
+            string d = day.ToString("yyyyMMdd");
+            WriteJvFile("SLOP", "HC" + d + "00.jvd", day.AddHours(1), Records.Hc('0', d, "2021100001", "0528   0384   0250   122"));
+            // 壊れたファイルが 50 件を超えると読込を打ち切る。読み残しがあるので次回開始時刻は返さない
+            for (int i = 1; i <= 51; i++)
+                WriteJvFile("SLOP", $"HC{d}{i:D2}.jvd", day.AddHours(1).AddSeconds(i));
+
+            var (count, timestamp) = Process(new JVDTLab.JVLink(_jvDir), 1, 1, "SLOP", DateTime.Today.AddDays(-14).ToString("yyyyMMdd000000"));
+
+            Assert.Equal(1, count);
+            Assert.Equal("", timestamp);
         }
     }
 }

@@ -46,6 +46,9 @@ namespace lanlaVik.Tests
             Assert.Equal((14.4, 13.4, 12.8, "一杯", 1), (slope.Lap4_3, slope.Lap3_2, slope.Lap2_1, slope.Intensity, slope.IsAccelerating));
             // 末尾に全角文字があると Shift_JIS のバイト位置で読む
             Assert.Equivalent(slope, JvDataParser.ParseHc(hc + "　"), strict: true);
+            // NUL で埋めた数値・ID 欄も空白埋めと同じに読む
+            var padded = JvDataParser.ParseHc(Records.Hc('0', "20261126", "21100001\0\0", "528\0   0384   0250   122"))!;
+            Assert.Equal(("21100001", 52.8, 14.4), (padded.KettoNum, padded.F4, padded.Lap4_3));
 
             string wc = Records.Wc('1', "20261125", "2021100002", "054013504051320273135138");
             var wood = JvDataParser.ParseWc(wc)!;
