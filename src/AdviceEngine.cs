@@ -156,8 +156,8 @@ namespace lanlaVik
                 // 2. 終い加速ラップ
                 if (curChokyo != null)
                 {
-                    bool isDirtLThan = curChokyo.F1 > 0 && curChokyo.F1 <= 11.5;
-                    if (isDirtLThan)
+                    bool isExtremeFinish = curChokyo.F1 > 0 && curChokyo.F1 <= 11.5;
+                    if (isExtremeFinish)
                     {
                         sb.AppendLine($"・ラスト1F 【{curChokyo.F1:F1}秒】 の極限加速時計。直線のキレ味が調教段階で保証されていました。");
                         tags.Add("終い鋭加速ラップ◎");
@@ -210,14 +210,14 @@ namespace lanlaVik
                 if (curChokyo != null)
                 {
                     bool isDeceleration = curChokyo.F4 > 0 && curChokyo.F4 <= 56.0 && curChokyo.F1 >= 13.0;
-                    bool isVLagLap = curChokyo.F1 > 0 && curChokyo.Lap2_1 > 0 && (curChokyo.F1 - curChokyo.Lap2_1 >= 0.5);
+                    bool isFadingLap = curChokyo.F1 > 0 && curChokyo.Lap2_1 > 0 && (curChokyo.F1 - curChokyo.Lap2_1 >= 0.5);
 
                     if (isDeceleration)
                     {
                         sb.AppendLine($"・最終調教のラスト1Fが 【{curChokyo.F1:F1}秒】 と急減速・脚が上がっており、調教通りの失速。");
                         tags.Add("調教終い減速バテ×");
                     }
-                    else if (isVLagLap)
+                    else if (isFadingLap)
                     {
                         sb.AppendLine($"・区間ラップが {curChokyo.Lap2_1:F1} ➔ {curChokyo.F1:F1} と終い失速の減速ラップを露呈。");
                         tags.Add("調教終い減速バテ×");

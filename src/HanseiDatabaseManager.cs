@@ -208,7 +208,7 @@ namespace lanlaVik
                         }
                         else if (migVer != "4" && migVer != "5")
                         {
-                            RunDataMigrationV4();
+                            RunFullDataMigration();
                         }
                         // The repair from the companion database runs on every startup, even when
                         // no migration was needed, and returns at once when that database file is
@@ -360,7 +360,7 @@ namespace lanlaVik
         /// furlong times, reclassifies intensity and acceleration, converts track codes, and sets
         /// the version to 5. All of it runs in one transaction.
         /// </summary>
-        private static void RunDataMigrationV4()
+        private static void RunFullDataMigration()
         {
             try
             {

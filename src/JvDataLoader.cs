@@ -598,7 +598,7 @@ namespace lanlaVik
 
                     openArgs = [dataspec, normalizedTs, option, 0, 0, ""];
 
-                    using (var dialogScope2 = new DialogAutoDismissScope(msg => { if (!isTestRun) Report(msg); }))
+                    using (var dialogScope = new DialogAutoDismissScope(msg => { if (!isTestRun) Report(msg); }))
                     {
                         retCode = (int)jvLink.GetType().InvokeMember(
                             "JVOpen", System.Reflection.BindingFlags.InvokeMethod,
@@ -659,8 +659,8 @@ namespace lanlaVik
                             // The download takes the first half of this data type's slice of the
                             // 0–95 range. Example with spec 1 of 3 and 50 of 100 files: (0 + 0.25)
                             // / 3 * 95 ≈ 7.9.
-                            double downloadProgressPac = (specNo - 1.0 + 0.5 * statusResult / downloadCount) / totalSpecs * 95.0;
-                            OnProgressDetail?.Invoke(downloadProgressPac, $"[{specNo}/{totalSpecs}] {topLabel} DL中 {statusResult:N0}/{downloadCount:N0} ({pct}%) 経過 {sw.Elapsed:mm\\:ss}");
+                            double downloadProgress = (specNo - 1.0 + 0.5 * statusResult / downloadCount) / totalSpecs * 95.0;
+                            OnProgressDetail?.Invoke(downloadProgress, $"[{specNo}/{totalSpecs}] {topLabel} DL中 {statusResult:N0}/{downloadCount:N0} ({pct}%) 経過 {sw.Elapsed:mm\\:ss}");
 
                             if (logTimer.Elapsed.TotalSeconds >= 10)
                             {
@@ -870,7 +870,7 @@ namespace lanlaVik
                                     // Slot 0 now holds the record text and slot 2 the name of the
                                     // file being read. The return value is either the record
                                     // length or a status code.
-                                    string fn = (string)jvReadArgs[0];
+                                    string recordText = (string)jvReadArgs[0];
                                     string currentFileName = (string)jvReadArgs[2];
 
                                     if (res == 0) break; // 全件消費済
@@ -898,13 +898,13 @@ namespace lanlaVik
                                             SyncTransactions(tx);
                                             lastFlushCount = procCount;
                                         }
-                                        int pct2 = totalFilesToRead > 0 ? (totalRead * 100 / totalFilesToRead) : 0;
-                                        double remainingWeight2 = downloadCount > 0 ? 0.5 : 0;
-                                        double fileReadWeight2 = 1.0 - remainingWeight2;
-                                        double calcProg2 = (specNo - 1.0 + remainingWeight2 + fileReadWeight2 * totalRead / Math.Max(1, totalFilesToRead)) / totalSpecs * 95.0;
-                                        OnProgressDetail?.Invoke(calcProg2,
+                                        int readPct = totalFilesToRead > 0 ? (totalRead * 100 / totalFilesToRead) : 0;
+                                        double downloadWeight = downloadCount > 0 ? 0.5 : 0;
+                                        double fileReadWeight = 1.0 - downloadWeight;
+                                        double calcProg = (specNo - 1.0 + downloadWeight + fileReadWeight * totalRead / Math.Max(1, totalFilesToRead)) / totalSpecs * 95.0;
+                                        OnProgressDetail?.Invoke(calcProg,
                                             isTestRun ? $"テスト取込中... 保存済 {parsedRecords:N0}件"
-                                                      : $"[{specNo}/{totalSpecs}] {topLabel} 読込 {totalRead:N0}/{totalFilesToRead:N0} ({pct2}%) 保存済 {parsedRecords:N0}件");
+                                                      : $"[{specNo}/{totalSpecs}] {topLabel} 読込 {totalRead:N0}/{totalFilesToRead:N0} ({readPct}%) 保存済 {parsedRecords:N0}件");
                                         // A test run stops after the first file that produced at
                                         // least one saved record.
                                         if (isTestRun && parsedRecords > 0) break;
@@ -961,13 +961,13 @@ namespace lanlaVik
                                         }
                                     }
 
-                                    if (!string.IsNullOrEmpty(fn))
+                                    if (!string.IsNullOrEmpty(recordText))
                                     {
-                                        fn = fn.TrimStart('\0');
+                                        recordText = recordText.TrimStart('\0');
                                         // A positive res is the record length. Anything past it in
                                         // the reused buffer is left over from an earlier read and
                                         // is cut off.
-                                        string content = fn.Length >= res ? fn.Substring(0, res) : fn;
+                                        string content = recordText.Length >= res ? recordText.Substring(0, res) : recordText;
                                         content = content.Trim('\0');
                                         if (content.Length >= 2)
                                         {
@@ -1019,8 +1019,8 @@ namespace lanlaVik
                                                 {
                                                     if (!string.IsNullOrEmpty(filterDateStr) && se.RaceKey.Length >= 8 && string.Compare(se.RaceKey.Substring(0, 8), filterDateStr) < 0)
                                                         continue;
-                                                    double factDouble = 0;
-                                                    if (double.TryParse(se.Zougen, out double zg)) factDouble = zg;
+                                                    double zougen = 0;
+                                                    if (double.TryParse(se.Zougen, out double zg)) zougen = zg;
 
                                                     // Empty corners leave dashes at the ends, which are
                                                     // trimmed. Corners 3, 3, "", "" give "3-3--", stored
@@ -1035,7 +1035,7 @@ namespace lanlaVik
                                                     pKishuName.Value = se.KishuName;
                                                     pFutan.Value = se.Futan;
                                                     pBataiju.Value = se.Bataiju;
-                                                    pZougen.Value = factDouble;
+                                                    pZougen.Value = zougen;
                                                     pKakutei.Value = se.KakuteiChakujun;
                                                     pTimeStr.Value = se.TimeStr;
                                                     pTimeSec.Value = se.TimeSec;
@@ -1130,9 +1130,9 @@ namespace lanlaVik
                                             if (procCount % 2000 == 0)
                                             {
                                                 int procPct = totalFilesToRead > 0 ? (totalRead * 100 / totalFilesToRead) : 0;
-                                                double remainingWeight = downloadCount > 0 ? 0.5 : 0;
-                                                double fileReadWeight = 1.0 - remainingWeight;
-                                                double calcProg = (specNo - 1.0 + remainingWeight + fileReadWeight * totalRead / Math.Max(1, totalFilesToRead)) / totalSpecs * 95.0;
+                                                double downloadWeight = downloadCount > 0 ? 0.5 : 0;
+                                                double fileReadWeight = 1.0 - downloadWeight;
+                                                double calcProg = (specNo - 1.0 + downloadWeight + fileReadWeight * totalRead / Math.Max(1, totalFilesToRead)) / totalSpecs * 95.0;
                                                 OnProgressDetail?.Invoke(calcProg,
                                                     isTestRun ? $"テスト取込中... 保存済 {parsedRecords:N0}件"
                                                               : $"[{specNo}/{totalSpecs}] {topLabel} 読込 {totalRead:N0}/{totalFilesToRead:N0} ({procPct}%) 保存済 {parsedRecords:N0}件");

@@ -227,13 +227,13 @@ namespace lanlaVik
                                     if (rt.Length >= 18)
                                     {
                                         string key = rt.Substring(0, 18); // 1から18文字目
-                                        string hNam = rt.Substring(8, 10); // 9-18文字目
+                                        string kettoNum = rt.Substring(8, 10); // 9-18文字目
                                         // Both substrings come from the first 18 characters of the
-                                        // trimmed record, so key covers 0-17 and hNam is its last
-                                        // 10 characters (8-17). Only the first entry for each hNam
+                                        // trimmed record, so key covers 0-17 and kettoNum is its last
+                                        // 10 characters (8-17). Only the first entry for each kettoNum
                                         // is kept, and type "11" is read before "12", so a "11"
-                                        // entry wins over a "12" entry with the same hNam.
-                                        if (!innerDict.ContainsKey(hNam)) innerDict[hNam] = (mtype, key);
+                                        // entry wins over a "12" entry with the same kettoNum.
+                                        if (!innerDict.ContainsKey(kettoNum)) innerDict[kettoNum] = (mtype, key);
                                     }
                                 }
                             }
@@ -277,7 +277,7 @@ namespace lanlaVik
         {
             var (_, entries) = await FetchChokyoMovieEntriesAsync(dateKey);
             var simple = new Dictionary<string, string>(entries.Count);
-            // The movie type is dropped here. Callers get only hNam mapped to the 18-character
+            // The movie type is dropped here. Callers get only kettoNum mapped to the 18-character
             // key.
             foreach (var kvp in entries) simple[kvp.Key] = kvp.Value.Key;
             return simple;

@@ -670,8 +670,8 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
             }
 
             _visibleDateOffset = targetOffset;
-            string dateLater = _currentWeekDates[_currentWeekDates.Count - 3];
-            string dateEarlier = _currentWeekDates[_currentWeekDates.Count - 2];
+            string dateFirst = _currentWeekDates[_currentWeekDates.Count - 3];
+            string dateMiddle = _currentWeekDates[_currentWeekDates.Count - 2];
             string dateLast = _currentWeekDates[_currentWeekDates.Count - 1];
 
             string preferredKey = _selectedRaceKey;
@@ -689,11 +689,11 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                     // kept if neither date has a race.
                     if (targetOffset == 1 && curDate == dateLast)
                     {
-                        preferredKey = QueryFirstRaceKeyOnDates(new[] { dateEarlier, dateLater }) ?? preferredKey;
+                        preferredKey = QueryFirstRaceKeyOnDates(new[] { dateMiddle, dateFirst }) ?? preferredKey;
                     }
-                    else if (targetOffset == 0 && curDate == dateLater)
+                    else if (targetOffset == 0 && curDate == dateFirst)
                     {
-                        preferredKey = QueryFirstRaceKeyOnDates(new[] { dateLast, dateEarlier }) ?? preferredKey;
+                        preferredKey = QueryFirstRaceKeyOnDates(new[] { dateLast, dateMiddle }) ?? preferredKey;
                     }
                 }
                 catch
@@ -927,9 +927,9 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                         string dBabajotai = reader.IsDBNull(6) ? "" : HanseiDatabaseManager.DecodeBaba(reader.GetString(6));
 
                         string raceNameSuffix = string.IsNullOrEmpty(rName) ? "" : $" {rName}";
-                        string distBabaStr = (!string.IsNullOrEmpty(dShibaDa) && dKyori > 0) ? $" {dShibaDa} {dKyori}m" : "";
-                        string babaTrackStr = string.IsNullOrEmpty(dBabajotai) ? "" : $" {dBabajotai}";
-                        raceTitleText = $"{rDate} {rVenue} {rNum}R{raceNameSuffix}{distBabaStr}{babaTrackStr}";
+                        string trackKyoriStr = (!string.IsNullOrEmpty(dShibaDa) && dKyori > 0) ? $" {dShibaDa} {dKyori}m" : "";
+                        string babaStr = string.IsNullOrEmpty(dBabajotai) ? "" : $" {dBabajotai}";
+                        raceTitleText = $"{rDate} {rVenue} {rNum}R{raceNameSuffix}{trackKyoriStr}{babaStr}";
 
                         _curRaceShortName = string.IsNullOrEmpty(rName) ? $"{rVenue}{rNum}R" : rName;
                         _curRaceTrackKyori = $"{rVenue}{dShibaDa}{dKyori}{(string.IsNullOrEmpty(dBabajotai) ? "" : " " + dBabajotai)}".Trim();
@@ -1063,7 +1063,7 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                             yCmd.Parameters.AddWithValue("@rk", raceKey);
 
                             using var yReader = yCmd.ExecuteReader();
-                            var yResults = new Dictionary<int, (int AssembledPos, int Ninki, double Odds, double TimeSec, double Kohan, string CornerPass, string Kishu, double Futan, double Bataiju)>();
+                            var yResults = new Dictionary<int, (int Chakujun, int Ninki, double Odds, double TimeSec, double Kohan, string CornerPass, string Kishu, double Futan, double Bataiju)>();
                             while (yReader.Read())
                             {
                                 int umaban = yReader.IsDBNull(0) ? 0 : yReader.GetInt32(0);
@@ -1078,9 +1078,9 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                                 int c4 = yReader.IsDBNull(9) ? 0 : yReader.GetInt32(9);
                                 string corner = HanseiDatabaseManager.FormatCorners(c1, c2, c3, c4);
                                 string kishu = !yReader.IsDBNull(10) ? HanseiDatabaseManager.CleanKishuName(yReader.GetString(10)) : "";
-                                double jPut = yReader.IsDBNull(11) ? 0.0 : yReader.GetDouble(11);
-                                double bTai = yReader.IsDBNull(12) ? 0.0 : yReader.GetDouble(12);
-                                yResults[umaban] = (pos, nin, odds, timeSec, kohan, corner, kishu, jPut, bTai);
+                                double futan = yReader.IsDBNull(11) ? 0.0 : yReader.GetDouble(11);
+                                double bataiju = yReader.IsDBNull(12) ? 0.0 : yReader.GetDouble(12);
+                                yResults[umaban] = (pos, nin, odds, timeSec, kohan, corner, kishu, futan, bataiju);
                             }
 
                             if (yResults.Count > 0)
@@ -1089,7 +1089,7 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                                 {
                                     if (yResults.TryGetValue(h.HorseNum, out var res))
                                     {
-                                        h.KakuteiChakujun = res.AssembledPos;
+                                        h.KakuteiChakujun = res.Chakujun;
                                         h.Ninki = res.Ninki;
                                         h.TanshoOdds = res.Odds;
                                         h.TimeSec = res.TimeSec;
@@ -1503,7 +1503,7 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                 rDateStr = $"{_selectedRaceKey[..4]}-{_selectedRaceKey.Substring(4, 2)}-{_selectedRaceKey.Substring(6, 2)}";
             }
 
-            var (chokyoList, pastChokyoList, summary, lastHanbyosya) =
+            var (chokyoList, pastChokyoList, summary, prevSummary) =
                 await Task.Run(() => LoadHorseChokyoFromDb(h.KettoNum, rDateStr));
 
             if (seq != _detailLoadSeq)
@@ -1570,11 +1570,11 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                 }
             }
 
-            if (lastHanbyosya == null)
+            if (prevSummary == null)
             {
                 // When there is no past comparison workout, an empty summary on the same course is
                 // passed, so the advice compares against no times rather than null.
-                lastHanbyosya = new ChokyoSummary { Course = summary.Course };
+                prevSummary = new ChokyoSummary { Course = summary.Course };
             }
 
             var advice = AdviceEngine.GenerateAdvice(
@@ -1585,7 +1585,7 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                 h.Bataiju,
                 h.Zougen,
                 summary,
-                lastHanbyosya,
+                prevSummary,
                 chokyoList.Count > 0 ? chokyoList.Count : (h.KakuteiChakujun <= 3 ? 8 : 3));
 
             TxtChokyoAdviceHeader.Text = advice.Title;
@@ -1735,20 +1735,20 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                 return inWindow
                     .OrderBy(x =>
                     {
-                        double f4WakaTmp = 0;
-                        if (double.TryParse(x.Row.F4, out f4WakaTmp) && f4WakaTmp > 0) return 0;
+                        double f4Val = 0;
+                        if (double.TryParse(x.Row.F4, out f4Val) && f4Val > 0) return 0;
                         
-                        double f3WakaTmp = 0;
-                        if (double.TryParse(x.Row.F3, out f3WakaTmp) && f3WakaTmp > 0) return 1;
+                        double f3Val = 0;
+                        if (double.TryParse(x.Row.F3, out f3Val) && f3Val > 0) return 1;
                         return 2;
                     })
                     .ThenBy(x =>
                     {
-                        double f4WakaTmp = 0;
-                        if (double.TryParse(x.Row.F4, out f4WakaTmp) && f4WakaTmp > 0) return f4WakaTmp;
+                        double f4Val = 0;
+                        if (double.TryParse(x.Row.F4, out f4Val) && f4Val > 0) return f4Val;
                         
-                        double f3WakaTmp = 0;
-                        if (double.TryParse(x.Row.F3, out f3WakaTmp) && f3WakaTmp > 0) return f3WakaTmp;
+                        double f3Val = 0;
+                        if (double.TryParse(x.Row.F3, out f3Val) && f3Val > 0) return f3Val;
                         
                         return 999.0;
                     })
@@ -1765,12 +1765,12 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                             .FirstOrDefault();
         }
 
-        private static (List<ChokyoRow> ChokyoList, List<PastRaceChokyoRow> PastChokyoList, ChokyoSummary? Summary, ChokyoSummary? HanbyosyaLap) LoadHorseChokyoFromDb(string kettoNum, string raceDateStr)
+        private static (List<ChokyoRow> ChokyoList, List<PastRaceChokyoRow> PastChokyoList, ChokyoSummary? Summary, ChokyoSummary? PrevSummary) LoadHorseChokyoFromDb(string kettoNum, string raceDateStr)
         {
             var chokyoList = new List<ChokyoRow>();
             var pastChokyoList = new List<PastRaceChokyoRow>();
             ChokyoSummary? summary = null;
-            ChokyoSummary? lastHanbyosya = null;
+            ChokyoSummary? prevSummary = null;
 
             // With no pedigree number nothing can be looked up, so empty lists and null summaries
             // are returned. The caller then substitutes its defaults.
@@ -1835,20 +1835,20 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                     var bestMain = recentPool
                         .OrderBy(x =>
                         {
-                            double f4Waka = 0;
-                            if (double.TryParse(x.Row.F4, out f4Waka) && f4Waka > 0) return 0;
+                            double f4Val = 0;
+                            if (double.TryParse(x.Row.F4, out f4Val) && f4Val > 0) return 0;
                             
-                            double f3Waka = 0;
-                            if (double.TryParse(x.Row.F3, out f3Waka) && f3Waka > 0) return 1;
+                            double f3Val = 0;
+                            if (double.TryParse(x.Row.F3, out f3Val) && f3Val > 0) return 1;
                             return 2;
                         })
                         .ThenBy(x =>
                         {
-                            double f4Waka = 0;
-                            if (double.TryParse(x.Row.F4, out f4Waka) && f4Waka > 0) return f4Waka;
+                            double f4Val = 0;
+                            if (double.TryParse(x.Row.F4, out f4Val) && f4Val > 0) return f4Val;
                             
-                            double f3Waka = 0;
-                            if (double.TryParse(x.Row.F3, out f3Waka) && f3Waka > 0) return f3Waka;
+                            double f3Val = 0;
+                            if (double.TryParse(x.Row.F3, out f3Val) && f3Val > 0) return f3Val;
                             
                             return 999.0;
                         })
@@ -2076,9 +2076,9 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                     // The comparison summary comes from the most recent past race whose anchor
                     // workout has a 4F time. pastRaces is newest first, and later races cannot
                     // overwrite it.
-                    if (pastChokyoAnchor != null && lastHanbyosya == null)
+                    if (pastChokyoAnchor != null && prevSummary == null)
                     {
-                        lastHanbyosya = TryCreateChokyoSummary(pastChokyoAnchor);
+                        prevSummary = TryCreateChokyoSummary(pastChokyoAnchor);
                     }
                 }
             }
@@ -2086,7 +2086,7 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
             {
             }
 
-            return (chokyoList, pastChokyoList, summary, lastHanbyosya);
+            return (chokyoList, pastChokyoList, summary, prevSummary);
         }
 
         private static ChokyoSummary? TryCreateChokyoSummary(ChokyoRow row)
@@ -2351,14 +2351,14 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
             TxtStatus.Text = $"{dispName} の調教映像キーを取得中...";
 
             // 1. 指定日の調教映像リストから血統登録番号で映像キー(movieKey)を取得
-            string jyoUrl = "11";
+            string movieType = "11";
             string? movieKey = null;
             var detailedList = (await _jvMovie.FetchChokyoMovieEntriesAsync(datePart)).Item2;
             // A key from the date's video list wins and also decides the venue type. Otherwise the
             // type stays "11".
             if (detailedList.TryGetValue(kettoNum, out var entry) && !string.IsNullOrEmpty(entry.Item2))
             {
-                jyoUrl = entry.Item1;
+                movieType = entry.Item1;
                 movieKey = entry.Item2;
             }
 
@@ -2406,12 +2406,12 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
 
             TxtStatus.Text = $"{dispName} の調教映像を呼び出し中 (Key: {movieKey})...";
 
-            // 3. 調教動画 (jyo_url=11|12) を再生
-            string fallbackType = (jyoUrl == "11") ? "12" : "11";
+            // 3. 調教動画 (movieType=11|12) を再生
+            string fallbackType = (movieType == "11") ? "12" : "11";
 
-            int retCode = await _jvMovie.PlayChokyoMovieAsync(jyoUrl, movieKey);
+            int retCode = await _jvMovie.PlayChokyoMovieAsync(movieType, movieKey);
 
-            // もしも稀にjyoUrlが逆だった場合はもう一方で再試行
+            // もしも稀にmovieTypeが逆だった場合はもう一方で再試行
             if (retCode != 0)
             {
                 retCode = await _jvMovie.PlayChokyoMovieAsync(fallbackType, movieKey);
@@ -2487,14 +2487,14 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
             SaveCategoryNotesFromUi(force: false, silent: true);
 
             // Item2 of LoadCategoryNote is the updated-at value, not the body.
-            string defaultGekiso = HanseiDatabaseManager.LoadCategoryNote("GEKISO").Item2;
-            string defaultBonso = HanseiDatabaseManager.LoadCategoryNote("BONSO").Item2;
+            string gekisoUpdatedAt = HanseiDatabaseManager.LoadCategoryNote("GEKISO").Item2;
+            string bonsoUpdatedAt = HanseiDatabaseManager.LoadCategoryNote("BONSO").Item2;
 
             var reviewWindow = new PatternReviewWindow(
                 TxtGekisoNote.Text,
                 TxtBonsoNote.Text,
-                defaultGekiso,
-                defaultBonso)
+                gekisoUpdatedAt,
+                bonsoUpdatedAt)
             {
                 Owner = this
             };
@@ -2564,8 +2564,8 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                 ? $"{raceKey[..4]}-{raceKey.Substring(4, 2)}-{raceKey.Substring(6, 2)}"
                 : "9999-12-31";
 
-            var ketsList = horses.Select(h => h.KettoNum).Where(k => !string.IsNullOrEmpty(k)).Distinct().ToList();
-            if (ketsList.Count == 0)
+            var kettoList = horses.Select(h => h.KettoNum).Where(k => !string.IsNullOrEmpty(k)).Distinct().ToList();
+            if (kettoList.Count == 0)
             {
                 return;
             }
@@ -2578,12 +2578,12 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                 var dbChokyoKetto = new HashSet<string>(StringComparer.Ordinal);
                 using (var cmd = conn.CreateCommand())
                 {
-                    var parms = new List<string>(ketsList.Count);
-                    for (int i = 0; i < ketsList.Count; i++)
+                    var parms = new List<string>(kettoList.Count);
+                    for (int i = 0; i < kettoList.Count; i++)
                     {
                         string p = $"@k{i}";
                         parms.Add(p);
-                        cmd.Parameters.AddWithValue(p, ketsList[i]);
+                        cmd.Parameters.AddWithValue(p, kettoList[i]);
                     }
 
                     cmd.Parameters.AddWithValue("@rd", runDate);
