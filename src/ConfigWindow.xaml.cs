@@ -528,7 +528,7 @@ public partial class ConfigWindow : Window
                 // This call opens the link software's own settings dialog. The instance is closed
                 // afterwards, and a failure to close is ignored because the dialog has already
                 // been shown.
-                _ = (int)jvLink.JVSetUIProperties();
+                jvLink.JVSetUIProperties();
                 try { jvLink.JVClose(); } catch { }
             }
         }

@@ -593,8 +593,7 @@ namespace lanlaVik
                     option = 1; // 通常モードに切り替え
                     
                     // 期間指定の開始側のみを使用する
-                    string year = normalizedTs.Split('-')[0];
-                    normalizedTs = year;
+                    normalizedTs = normalizedTs.Split('-')[0];
 
                     openArgs = [dataspec, normalizedTs, option, 0, 0, ""];
 
@@ -680,11 +679,9 @@ namespace lanlaVik
 
                 // Reading starts even if the wait above ended on a timeout or an error. The -3
                 // handling in the read loop covers files that are still arriving.
-                int downloadedFiles = totalFilesToRead;
-
                 // With zero files, JV-Link is closed here, because the close at the end of reading
                 // is never reached.
-                if (downloadedFiles == 0)
+                if (totalFilesToRead == 0)
                 {
                     // 読込対象なし。JV-Link を閉じて終了
                     try { jvLink.GetType().InvokeMember("JVClose", System.Reflection.BindingFlags.InvokeMethod, null, jvLink, null); } catch { }

@@ -288,8 +288,7 @@ namespace lanlaVik
             {
                 byte[] b = Sjis.GetBytes(line);
                 if (b.Length < 103) return null;
-                var trainer = MidBytes(b, 11, 1) == "0" ? "美浦" : "栗東";
-                courseDetail = trainer == "美浦" ? "美浦W" : "栗東CW";
+                courseDetail = MidBytes(b, 11, 1) == "0" ? "美浦W" : "栗東CW";
                 chokyoDate = $"{MidBytes(b, 12, 4)}-{MidBytes(b, 16, 2)}-{MidBytes(b, 18, 2)}";
                 ketto = MidBytes(b, 24, 10);
                 f4 = ParseDouble(MidBytes(b, 79, 4)) / 10.0;

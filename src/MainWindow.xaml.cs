@@ -1612,8 +1612,7 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                 dateStr = rdtX.ToString("yy.MM.dd ");
             }
 
-            string raceNameClean = !string.IsNullOrEmpty(_curRaceShortName) ? _curRaceShortName : "";
-            currentRow.RaceInfo = $"{dateStr}{raceNameClean}".Trim();
+            currentRow.RaceInfo = $"{dateStr}{_curRaceShortName}".Trim();
             currentRow.TrackKyori = _curRaceTrackKyori;
             currentRow.RankText = PastRaceChokyoRow.FormatPaddedRank(h.KakuteiChakujun);
             currentRow.NinkiText = PastRaceChokyoRow.FormatPaddedNinki(h.Ninki);
@@ -2033,8 +2032,7 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
                     {
                         pastDateFormatted = rdt2.ToString("yy.MM.dd ");
                     }
-                    string raceNameClean = pr.RaceName;
-                    string pRaceInfo = $"{pastDateFormatted}{raceNameClean}".Trim();
+                    string pRaceInfo = $"{pastDateFormatted}{pr.RaceName}".Trim();
 
                     string pastBabajotai = HanseiDatabaseManager.DecodeBaba(pr.BabaJotai);
                     string pastTrackKyori = $"{pr.VenueName}{pr.ShibaDa}{pr.RaceKyori}{(string.IsNullOrEmpty(pastBabajotai) ? "" : " " + pastBabajotai)}".Trim();
@@ -2353,13 +2351,13 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
             // 1. 指定日の調教映像リストから血統登録番号で映像キー(movieKey)を取得
             string movieType = "11";
             string? movieKey = null;
-            var detailedList = (await _jvMovie.FetchChokyoMovieEntriesAsync(datePart)).Item2;
+            var detailedList = (await _jvMovie.FetchChokyoMovieEntriesAsync(datePart)).Entries;
             // A key from the date's video list wins and also decides the venue type. Otherwise the
             // type stays "11".
-            if (detailedList.TryGetValue(kettoNum, out var entry) && !string.IsNullOrEmpty(entry.Item2))
+            if (detailedList.TryGetValue(kettoNum, out var entry) && !string.IsNullOrEmpty(entry.Key))
             {
-                movieType = entry.Item1;
-                movieKey = entry.Item2;
+                movieType = entry.Type;
+                movieKey = entry.Key;
             }
 
             // 2. ローカルDBにある直近の映像キーがあればそれを使用
@@ -2486,9 +2484,8 @@ WHERE RaceDate >= @bd AND KeibajoCode IN ('01','02','03','04','05','06','07','08
         {
             SaveCategoryNotesFromUi(force: false, silent: true);
 
-            // Item2 of LoadCategoryNote is the updated-at value, not the body.
-            string gekisoUpdatedAt = HanseiDatabaseManager.LoadCategoryNote("GEKISO").Item2;
-            string bonsoUpdatedAt = HanseiDatabaseManager.LoadCategoryNote("BONSO").Item2;
+            string gekisoUpdatedAt = HanseiDatabaseManager.LoadCategoryNote("GEKISO").UpdatedAt;
+            string bonsoUpdatedAt = HanseiDatabaseManager.LoadCategoryNote("BONSO").UpdatedAt;
 
             var reviewWindow = new PatternReviewWindow(
                 TxtGekisoNote.Text,
