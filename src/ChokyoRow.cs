@@ -20,17 +20,17 @@ namespace lanlaVik
         public double RawLap21 { get; set; } = 0;
         public double RawLap32 { get; set; } = 0;
 
-        // 🌟 追加: 自己ベスト1着争いのトラッキング
+        // 自己ベスト1着争いのトラッキング
         public bool IsFastest { get; set; } = false;
 
-        // 🌟 追加: 表示文字列
+        // 表示文字列
         public string DisplayDateStr { get { return IsFastest ? "👑 " + DateStr : DateStr; } }
         
-        // 🌟 1着時の日付色・太字適用
+        // 1着時の日付色・太字適用
         public string DateColor { get { return IsFastest ? "#FBBF24" : "#FFFFFF"; } }
         public string DateFontWeight { get { return IsFastest ? "Bold" : "Normal"; } }
 
-        // 🌟 調教コースに応じて「Good / Fair」のしきい値を切り替えます
+        // 調教コースに応じて「Good / Fair」のしきい値を切り替えます
         private int GetTimeTier(string text, double hanroGood, double hanroFair, double woodGood, double woodFair)
         {
             double val;
@@ -113,7 +113,7 @@ namespace lanlaVik
         public string OddsColor { get { return (OddsValue > 0 && OddsValue <= 9.9) ? "#FF4D4F" : "#FFFFFF"; } }
         public string OddsWeight { get { return (OddsValue > 0 && OddsValue <= 9.9) ? "Bold" : "Normal"; } }
 
-        // 🌟 着順・人気・オッズの桁揃え
+        // 着順・人気・オッズの桁揃え
         public static string FormatPaddedRank(int rank, string emptyFallback = "-") { return rank <= 0 ? emptyFallback : rank.ToString().PadLeft(2, ' ') + "着"; }
         public static string FormatPaddedNinki(int ninki, string emptyFallback = "-") { return ninki <= 0 ? emptyFallback : ninki.ToString().PadLeft(2, ' ') + "人"; }
         /// <summary>

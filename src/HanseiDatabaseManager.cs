@@ -871,9 +871,8 @@ namespace lanlaVik
                     IsAccelerating = excluded.IsAccelerating;
             ";
 
-                // Both the hyphens in the date and the blood registration number are concatenated.
-                // For example, "2024-10-20" with "2019105678" gives "201910202019105678"... more
-                // precisely "20241020" followed by the registration number.
+                // The date loses its hyphens and the blood registration number is appended.
+                // For example, "2024-10-20" with "2019105678" gives "202410202019105678".
                 string movieKey = c.ChokyoDate.Replace("-", "") + c.KettoNum; // YYYYMMDD + 血統
 
                 cmd.Parameters.AddWithValue("@KettoNum", c.KettoNum);

@@ -22,9 +22,6 @@ using System.Text.Json;
 
 namespace lanlaVik
 {
-    // ==========================================================
-    // 【静的ヘルパー群 ※衝突防止のため絶対に削除しないでください】
-    // ==========================================================
     public class RaceHorseInput
     {
         public string KettoNum { get; set; } = "";

@@ -5,9 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
-using System;
-using System.ComponentModel;
-
 namespace lanlaVik
 {
     public class RaceHorseRow : INotifyPropertyChanged
@@ -162,7 +159,7 @@ namespace lanlaVik
             get { return (WakuNum == 1 || WakuNum == 5) ? System.Windows.Media.Brushes.Black : System.Windows.Media.Brushes.White; }
         }
 
-        // 🌟 追加: 着順に応じた馬名の文字色マッピング
+        // 着順に応じた馬名の文字色マッピング
         public string FinishTier { get; set; } = ""; // "Top1" | "Top3" | "Bottom3" | ""
 
         public System.Windows.Media.Brush HorseNameBrush
@@ -179,7 +176,7 @@ namespace lanlaVik
             }
         }
 
-        // 🌟 着順バッジの背景色と文字色をデザインに合わせて適用
+        // 着順バッジの背景色と文字色をデザインに合わせて適用
         public System.Windows.Media.Brush RankBadgeBrush
         {
             get
